@@ -244,7 +244,7 @@ namespace ZALSALIO.SimKit.Setup {
         if (!document.TryGetValue("integrations", out object value)) return result;
         if (!(value is Dictionary<string, object> integrations) || !integrations.TryGetValue("simhub", out object simhub) || !(simhub is bool) || !integrations.TryGetValue("obs", out object obs) || !(obs is bool) || !integrations.TryGetValue("streamDeck", out object streamDeck) || !(streamDeck is bool)) throw new InvalidDataException("Integration update choices could not be read.");
         result.SimHub = (bool)simhub; result.Obs = (bool)obs; result.StreamDeck = (bool)streamDeck;
-      } catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is ArgumentException || exception is InvalidOperationException) { result.Available = false; result.SimHub = result.Obs = result.StreamDeck = false; }
+      } catch (Exception exception) when (exception is IOException || exception is InvalidDataException || exception is UnauthorizedAccessException || exception is ArgumentException || exception is InvalidOperationException) { result.Available = false; result.SimHub = result.Obs = result.StreamDeck = false; }
       return result;
     }
 

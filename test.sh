@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds the setup and runs its tests on this Linux machine's Windows stand-in (stubs/).
+set -euo pipefail
+cd "$(dirname "$0")"
+bash stubs/windows/prepare.sh
+MONO_IOMAP=all xvfb-run -a -s "-screen 0 1024x768x24" dotnet test tests/ZALSALIO.SimKit.Setup.Tests
