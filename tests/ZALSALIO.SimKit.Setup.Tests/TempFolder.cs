@@ -17,6 +17,6 @@ namespace ZALSALIO.SimKit.Setup.Tests
             File.WriteAllText(path, text);
             return path;
         }
-        public void Dispose() { Directory.Delete(Root, true); }
+        public virtual void Dispose() { Directory.Delete(Root, true); }
     }
 }
