@@ -9,6 +9,7 @@ need=()
 command -v mono >/dev/null && command -v mcs >/dev/null || need+=(mono-complete)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 command -v gcc >/dev/null || need+=(gcc libc6-dev)
+command -v openssl >/dev/null && command -v curl >/dev/null || need+=(openssl curl ca-certificates)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using ZALSALIO.SimKit.Installation;
@@ -157,6 +161,73 @@ namespace ZALSALIO.SimKit.Setup.Tests
             details.Clear();
             Assert.True(InstallerIntegrationUpdates.Run(app, LocalData, details.Add).Completed);
             Assert.Empty(details);
+        }
+
+        // Runs a setup as the Sim Kit app does for an automatic update; its parent has exited.
+        int Automatic(string setup)
+        {
+            int parent;
+            using (var exited = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false }))
+            {
+                parent = exited.Id;
+                exited.WaitForExit();
+            }
+            string sha;
+            using (var hash = SHA256.Create())
+            {
+                sha = string.Concat(hash.ComputeHash(File.ReadAllBytes(setup)).Select(value => value.ToString("x2")));
+            }
+            var arguments = "\"" + setup + "\" --automatic --parent-pid " + parent + " --expected-size " + new FileInfo(setup).Length +
+                " --expected-sha256 " + sha + " --local-data " + Convert.ToBase64String(Encoding.UTF8.GetBytes(LocalData));
+            using (var process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void UpdateCheckFindsTheNewerReleaseAndVerifiesItsDownload()
+        {
+            var release = UpdateFeed.Check().GetAwaiter().GetResult();
+            Assert.Equal("1.1.0", release.version);
+            var download = Path.Combine(Root, "ZALSALIO-Sim-Kit-Setup.exe");
+            long received = 0;
+            UpdateFeed.Download(release, download, count => received = count).GetAwaiter().GetResult();
+            Assert.Equal(release.size, received);
+            UpdateFeed.VerifyFile(release, download);
+            release.sha256 = new string('0', 64);
+            var other = Path.Combine(Root, "other.exe");
+            Assert.Throws<InvalidDataException>(() => UpdateFeed.Download(release, other, null).GetAwaiter().GetResult());
+            Assert.False(File.Exists(other));
+        }
+
+        [Fact]
+        public void AutomaticUpdateInstallsTheSignedReleaseWithoutAWindow()
+        {
+            AutomaticInstall.InstallFromStage(Stage("1.0.0"), LocalData, "1.0.0", false);
+            Assert.Equal(0, Automatic(Path.Combine(WindowsTests.Repository(), "stubs", "out", "release", "sim-kit", "releases", "ZALSALIO-Sim-Kit-1.1.0-Setup.exe")));
+            Assert.Equal("1.1.0", StandaloneInstallEngine.InstalledDesktopVersion(LocalData));
+            Assert.Contains("\"version\":\"1.1.0\"", File.ReadAllText(Path.Combine(Data, "Updates", "last-automatic-update.json")));
+            Assert.True(AppClosesOnRequest());
+        }
+
+        [Fact]
+        public void AutomaticUpdateRefusesBadArgumentsAndAnUnsignedInstallerThenRelaunchesTheInstalledApp()
+        {
+            var sha = new string('a', 64);
+            Assert.Throws<InvalidDataException>(() => AutomaticInstall.Run(" ", 1, "1.1.0", 1, sha));
+            Assert.Throws<InvalidDataException>(() => AutomaticInstall.Run(LocalData, 0, "1.1.0", 1, sha));
+            Assert.Throws<InvalidDataException>(() => AutomaticInstall.Run(LocalData, 1, "1.1.0", 0, sha));
+            Assert.Throws<InvalidDataException>(() => AutomaticInstall.Run(LocalData, 1, "1.1.0", 1, "abc"));
+            Assert.Throws<InvalidDataException>(() => AutomaticInstall.Run(LocalData, 1, "1.1.0", 1, sha, "not-a-nonce"));
+            AutomaticInstall.InstallFromStage(Stage("1.0.0"), LocalData, "1.0.0", false);
+            // The setup built here is not signed.
+            Assert.Equal(1, Automatic(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALSALIO.SimKit.Setup.exe")));
+            Assert.Contains("failed verification", File.ReadAllText(Path.Combine(Data, "Updates", "automatic-error.txt")));
+            Assert.Equal(Program.Version + Environment.NewLine, File.ReadAllText(Path.Combine(Data, "Updates", "automatic-failed-version.txt")));
+            Assert.Equal("1.0.0", StandaloneInstallEngine.InstalledDesktopVersion(LocalData));
+            Assert.True(AppClosesOnRequest());
         }
     }
 }
