@@ -23,8 +23,8 @@ json.dump({"schemaVersion": 1, "version": version, "url": "https://releases.vend
            "sha256": hashlib.sha256(data).hexdigest(), "size": len(data)}, open(os.path.join(releases, "stable.json"), "w"))
 PY
 grep -q "releases.vendor.example" /etc/hosts || echo "127.0.0.1 releases.vendor.example" >> /etc/hosts
-pid="$HOME/.simkit-release/server.pid"
-[ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null && sleep 0.5 || true
+# An earlier server is the python3 whose last argument is the key folder.
+pkill -f '\.simkit-release$' && sleep 0.5 || true
 nohup python3 - "$www" "$HOME/.simkit-release" >"$www/server.log" 2>&1 <<'PY' &
 import functools, http.server, os, ssl, sys
 www, keys = sys.argv[1:]
@@ -34,6 +34,7 @@ server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), functools.partial(h
 server.socket = context.wrap_socket(server.socket, server_side=True)
 server.serve_forever()
 PY
-echo $! > "$pid"
+server=$!
 for _ in $(seq 50); do curl -sf https://releases.vendor.example/sim-kit/releases/stable.json >/dev/null && break; sleep 0.1; done
+kill -0 "$server"
 curl -sf https://releases.vendor.example/sim-kit/releases/stable.json
