@@ -332,7 +332,7 @@ namespace ZALSALIO.SimKit.Setup {
           var current = Path.Combine(
             location.Text, "ZALSALIO.SimKit.version");
           var installed = StandaloneInstallEngine.InstalledDesktopVersion(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData))
+            userDataDirectory)
             ?? (File.Exists(current) ? File.ReadAllText(current).Trim() : Program.Version);
           if (UpdateFeed.ParseVersion(release.version) <=
               UpdateFeed.ParseVersion(installed)) {

@@ -81,7 +81,7 @@ namespace ZALSALIO.SimKit.Installation {
       var path=Path.Combine(programs, "Current");
       bool created=!Directory.Exists(path);
       if(!created) {
-        Target(programs);
+        Target(programs, false);
       } else {
         Directory.CreateDirectory(path);
       }

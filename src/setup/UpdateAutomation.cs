@@ -252,7 +252,7 @@ namespace ZALSALIO.SimKit.Setup {
           Process.Start(new ProcessStartInfo(expected) {
             UseShellExecute=false,
             WorkingDirectory=Path.GetDirectoryName(expected)
-          });
+          })?.Dispose();
         }
       } catch {
         // The installer's original error is more useful than a recovery error.
@@ -326,6 +326,9 @@ namespace ZALSALIO.SimKit.Setup {
       // A firewall-management failure must not report a false 'Ready' state.
       using(var process=Process.Start(info)) {
         if(process==null || !process.WaitForExit(10000) || process.ExitCode!=0) {
+          if(process!=null && !process.HasExited) {
+            process.Kill();
+          }
           throw new InvalidOperationException(
             "Windows could not enable local-network dashboards. Run the network setup command as an administrator.");
         }

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using ZALSALIO.SimKit.Installation;
 using Xunit;
@@ -200,6 +201,40 @@ namespace ZALSALIO.SimKit.Setup.Tests
             var other = Path.Combine(Root, "other.exe");
             Assert.Throws<InvalidDataException>(() => UpdateFeed.Download(release, other, null).GetAwaiter().GetResult());
             Assert.False(File.Exists(other));
+        }
+
+        static IEnumerable<string> Texts(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(control => new[] { control.Text }.Concat(Texts(control)));
+        }
+
+        [Fact]
+        public void UpdateWindowComparesTheReleaseWithTheVersionInItsOwnDataFolder()
+        {
+            AutomaticInstall.InstallFromStage(Stage("1.1.0"), LocalData, "1.1.0", false);
+            string[] shown = null;
+            var thread = new Thread(() =>
+            {
+                var window = new SetupWindow(Path.Combine(Root, "SimHub"), true, false, true, LocalData);
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                var deadline = DateTime.Now.AddSeconds(30);
+                timer.Tick += (sender, e) =>
+                {
+                    shown = Texts(window).ToArray();
+                    if (shown.Any(text => text.StartsWith("Installed version")) || DateTime.Now > deadline)
+                    {
+                        timer.Stop();
+                        window.Close();
+                    }
+                };
+                timer.Start();
+                Application.Run(window);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            Assert.Contains("You're up to date", shown);
+            Assert.Contains("Installed version: 1.1.0", shown);
         }
 
         [Fact]

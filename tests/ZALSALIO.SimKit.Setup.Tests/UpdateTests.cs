@@ -61,11 +61,19 @@ namespace ZALSALIO.SimKit.Setup.Tests
         }
 
         [Fact]
-        public void TrustRefusesAnUnsignedInstaller()
+        public void TrustRefusesAnUnsignedOrAlteredInstaller()
         {
             var unsigned = Put(Path.Combine(Root, "setup.exe"), "MZ not signed");
             var error = Assert.Throws<InvalidDataException>(() => UpdateTrust.Verify(unsigned));
             Assert.Contains("Nothing was installed", error.Message);
+            // The signed release, then a copy with one byte changed after signing.
+            var signed = Path.Combine(WindowsTests.Repository(), "stubs", "out", "release", "sim-kit", "releases", "ZALSALIO-Sim-Kit-1.1.0-Setup.exe");
+            UpdateTrust.Verify(signed);
+            var bytes = File.ReadAllBytes(signed);
+            bytes[bytes.Length / 2] ^= 1;
+            var altered = Path.Combine(Root, "altered.exe");
+            File.WriteAllBytes(altered, bytes);
+            Assert.Throws<InvalidDataException>(() => UpdateTrust.Verify(altered));
         }
 
         [Fact]

@@ -28,6 +28,10 @@ namespace ZALSALIO.SimKit.Setup.Tests
             InstalledAppPath.Activate(Programs, "1.1.0");
             Assert.Equal("1.1.0", File.ReadAllText(InstalledAppPath.Executable(Programs)));
             Assert.Throws<InvalidDataException>(() => LaunchTarget.Resolve(Programs));
+            // A version folder that lost its app can still be replaced.
+            File.Delete(InstalledAppPath.Executable(Programs));
+            InstalledAppPath.Activate(Programs, "1.0.0");
+            Assert.Equal(Path.Combine(Programs, "1.0.0"), InstalledAppPath.Target(Programs));
             Directory.Delete(Path.Combine(Programs, "Current"), false);
             Directory.CreateDirectory(Path.Combine(Programs, "Current"));
             Assert.Throws<InvalidDataException>(() => InstalledAppPath.Target(Programs));
