@@ -221,9 +221,9 @@ namespace ZALSALIO.SimKit.Setup.Tests
                 timer.Tick += (sender, e) =>
                 {
                     shown = Texts(window).ToArray();
+                    // A busy window refuses to close, so this retries until it is idle.
                     if (shown.Any(text => text.StartsWith("Installed version")) || DateTime.Now > deadline)
                     {
-                        timer.Stop();
                         window.Close();
                     }
                 };
