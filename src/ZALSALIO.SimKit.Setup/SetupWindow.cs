@@ -279,7 +279,7 @@ namespace ZALSALIO.SimKit.Setup {
             Process.Start(new ProcessStartInfo(diagnosticPath) { UseShellExecute = true });
           }
         } catch (Exception error) {
-          System.Diagnostics.Trace.WriteLine(error);
+          Trace.WriteLine(error);
           SetStatus("Couldn't open error details", "Open the Logs folder in your local Sim Kit app data folder.", SetupProgressMode.Idle, true);
         }
       };
@@ -377,7 +377,7 @@ namespace ZALSALIO.SimKit.Setup {
         busy = false;
         Close();
       } catch (Exception error) {
-        System.Diagnostics.Trace.WriteLine(error);
+        Trace.WriteLine(error);
         if (replacingInstallation && File.Exists(UninstallRegistration.Executable(userDataDirectory)) && !uninstall.Visible) {
           uninstall.Visible = true;
           recoveryRow.Height = uninstall.PreferredSize.Height + uninstall.Margin.Vertical;

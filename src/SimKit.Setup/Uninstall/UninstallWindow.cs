@@ -119,7 +119,7 @@ namespace ZALSALIO.SimKit.Setup
             };
             FormClosed += (_, __) => { logo.Image.Dispose(); Icon.Dispose(); };
         }
-        protected override void OnHandleCreated(System.EventArgs e)
+        protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
             SetupStyle.ApplyTitleBar(Handle);
