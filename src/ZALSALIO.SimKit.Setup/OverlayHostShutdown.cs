@@ -122,9 +122,9 @@ namespace ZALSALIO.SimKit.Setup
                 if (!Process32FirstW(snapshot, ref entry)) { throw new Win32Exception(Marshal.GetLastWin32Error()); }
                 do { checked { parents[(int)entry.ProcessId] = (int)entry.ParentProcessId; } }
                 while (Process32NextW(snapshot, ref entry));
-                var linkError = Marshal.GetLastWin32Error();
+                var error = Marshal.GetLastWin32Error();
                 // ERROR_NO_MORE_FILES is the normal end of the process list.
-                if (linkError != 18) { throw new Win32Exception(linkError); }
+                if (error != 18) { throw new Win32Exception(error); }
                 return parents;
             }
             finally { CloseHandle(snapshot); }

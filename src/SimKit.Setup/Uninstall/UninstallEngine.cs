@@ -215,25 +215,25 @@ namespace ZALSALIO.SimKit.Setup
                     continue;
                 }
                 object shell = null;
-                object backing = null;
+                object shortcut = null;
                 try
                 {
                     shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-                    backing = shell.GetType().InvokeMember(
+                    shortcut = shell.GetType().InvokeMember(
                         "CreateShortcut", System.Reflection.BindingFlags.InvokeMethod,
                         null, shell, new object[] { path });
-                    if (StandaloneInstallEngine.IsDesktopShortcutTarget((string)backing.GetType().InvokeMember(
+                    if (StandaloneInstallEngine.IsDesktopShortcutTarget((string)shortcut.GetType().InvokeMember(
                         "TargetPath", System.Reflection.BindingFlags.GetProperty,
-                        null, backing, new object[0]), programs))
+                        null, shortcut, new object[0]), programs))
                     {
                         File.Delete(path);
                     }
                 }
                 finally
                 {
-                    if (backing != null && Marshal.IsComObject(backing))
+                    if (shortcut != null && Marshal.IsComObject(shortcut))
                     {
-                        Marshal.FinalReleaseComObject(backing);
+                        Marshal.FinalReleaseComObject(shortcut);
                     }
                     if (shell != null && Marshal.IsComObject(shell))
                     {
